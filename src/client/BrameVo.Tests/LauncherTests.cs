@@ -89,13 +89,11 @@ namespace BrameVo.Tests
         public void LauncherStartsTheClientAndExitsOnceItsWindowShows()
         {
             string folder = Folder("Welvotro Welnoto.exe", "Welvotro Welnoto.exe.config", "libwin32.so", "otclient_gl_x64.exe", "init.lua");
-            Stopwatch clock = Stopwatch.StartNew();
             using (Process launcher = Run(folder, "mono", "\"Welvotro Welnoto.exe\""))
             {
                 Assert.True(launcher.WaitForExit(20000));
                 Assert.Equal(0, launcher.ExitCode);
             }
-            Assert.True(clock.ElapsedMilliseconds < 20000);
             Match shown = Regex.Match(File.ReadAllText(Path.Combine(folder, "tibiaotcv8.log")), @"otclient_gl_x64\.exe\[(\d+)\]: window shown");
             Assert.True(shown.Success);
             using (Process client = Process.GetProcessById(int.Parse(shown.Groups[1].Value)))
