@@ -143,12 +143,12 @@ int UpdateLayeredWindow(void *window, void *destinationDC, Point *destination, S
         GdipDrawImageI(graphics, bitmap, 0, 0);
         GdipDeleteGraphics(graphics);
     }
-    while (XQueryTree(display, top, &root, &parent, &children, &count) && parent != root)
+    while (XQueryTree(display, top, &root, &parent, &children, &count))
     {
         if (children) XFree(children);
+        if (parent == root) break;
         top = parent;
     }
-    if (children) XFree(children);
     XChangeProperty(display, top, XInternAtom(display, "_NET_WM_WINDOW_OPACITY", False), XA_CARDINAL, 32, PropModeReplace,
                     (unsigned char *)&opacity, 1);
     XFlush(display);
