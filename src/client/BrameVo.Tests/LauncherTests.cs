@@ -108,7 +108,7 @@ namespace BrameVo.Tests
         {
             string folder = Folder("otclient_gl_x64.exe", "init.lua");
             using (Process client = Run(folder, "./otclient_gl_x64.exe", ""))
-            using (Process shell = Run(folder, "/bin/sh", "-c \"./otclient_gl_x64.exe; true\""))
+            using (Process shell = Run(folder, "/bin/sh", "-c \"sleep 0.1; ./otclient_gl_x64.exe; true\""))
             using (Process unrelated = Run(folder, "sleep", "30"))
             {
                 try
