@@ -201,11 +201,11 @@ namespace BrameVo
 
         internal void Update(IntPtr window, Point location, byte alpha)
         {
-            Native.Point source = new Native.Point(location.X, location.Y);
+            Native.Point destination = new Native.Point(location.X, location.Y);
             Native.Point origin = new Native.Point(0, 0);
             Native.Size nativeSize = new Native.Size(size.Width, size.Height);
             Native.Blend blend = new Native.Blend { SourceConstantAlpha = alpha, AlphaFormat = Native.AcSrcAlpha };
-            if (!Native.UpdateLayeredWindow(window, IntPtr.Zero, ref source, ref nativeSize, memoryDC, ref origin, 0, ref blend, Native.UlwAlpha))
+            if (!Native.UpdateLayeredWindow(window, IntPtr.Zero, ref destination, ref nativeSize, memoryDC, ref origin, 0, ref blend, Native.UlwAlpha))
                 throw new System.ComponentModel.Win32Exception(Marshal.GetLastWin32Error());
         }
 
